@@ -195,7 +195,7 @@ namespace GalteNo {
   }
 
   public static class SocialButtons {
-    public static Button Create(string label, string url, bool telegram) {
+    public static Button Create(string label, string url, bool telegram = false) {
       DrawingGroup icon = new DrawingGroup();
       if (telegram) {
         icon.Children.Add(new GeometryDrawing(new SolidColorBrush(Color.FromRgb(42, 171, 238)), null, new EllipseGeometry(new Point(12, 12), 11, 11)));
