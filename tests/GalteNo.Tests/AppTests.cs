@@ -4,6 +4,9 @@ using System.Linq;
 using GalteNo;
 using Xunit;
 
+// Tests.Run keeps its report path in a static field, so the self-tests must not run side by side.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GalteNoTests
 {
     public class AppTests
