@@ -223,6 +223,7 @@ namespace GalteNo
                     if (remember.IsChecked == true) store.Value.Logins[server.Key] = login;
                     else store.Value.Logins.Remove(server.Key);
                     store.Save();
+                    PlayConnectionSound();
                     ShowHome();
                 }
                 catch (Exception ex)
