@@ -121,16 +121,16 @@ class Installer : Form {
         return selected;
     }
 
-    static void CreateShortcut(string target, string desktop) {
+    internal static void CreateShortcut(string target, string desktop, bool uninstall) {
         if (String.IsNullOrEmpty(desktop)) throw new IOException("Desktop folder unavailable");
         Directory.CreateDirectory(desktop);
         Type shell = Type.GetTypeFromProgID("WScript.Shell", true);
         object shellObject = null, shortcutObject = null;
         try {
             shellObject = Activator.CreateInstance(shell);
-            shortcutObject = shellObject.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shellObject, new object[] { Path.Combine(desktop, "GALTENO.lnk") });
+            shortcutObject = shellObject.GetType().InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shellObject, new object[] { Path.Combine(desktop, uninstall ? "GALTENO Kaldır.lnk" : "GALTENO.lnk") });
             Type type = shortcutObject.GetType();
-            type.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcutObject, new object[] { Path.Combine(target, "GalteNo.exe") });
+            type.InvokeMember("TargetPath", BindingFlags.SetProperty, null, shortcutObject, new object[] { Path.Combine(target, uninstall ? "Uninstall.exe" : "GalteNo.exe") });
             type.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, shortcutObject, new object[] { target });
             type.InvokeMember("IconLocation", BindingFlags.SetProperty, null, shortcutObject, new object[] { Path.Combine(target, "GalteNo.ico") + ",0" });
             type.InvokeMember("Description", BindingFlags.SetProperty, null, shortcutObject, new object[] { "GALTENO" });

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GalteNo;
 using Xunit;
 
@@ -23,40 +24,40 @@ namespace GalteNoTests
         }
 
         [Fact]
-        public void ConnectRefusesWrongPasswordAndInactiveAccount()
+        public async Task ConnectRefusesWrongPasswordAndInactiveAccount()
         {
             using (var api = new Api(standIn.PanelUrl))
             {
-                var server = api.Servers("02:11:22:33:44:55", CancellationToken.None).Result.Single();
-                var wrong = Assert.Throws<AggregateException>(() => api.Connect(server, new Login { User = "demo", Password = "yanlış" }, CancellationToken.None).Wait());
-                Assert.Equal("Yayın kullanıcı adı veya şifresi hatalı.", Assert.IsType<InvalidOperationException>(wrong.InnerException).Message);
-                var expired = Assert.Throws<AggregateException>(() => api.Connect(server, new Login { User = "eski", Password = "eski" }, CancellationToken.None).Wait());
-                Assert.Contains("aktif değil", Assert.IsType<InvalidOperationException>(expired.InnerException).Message);
+                var server = (await api.Servers("02:11:22:33:44:55", CancellationToken.None)).Single();
+                var wrong = await Assert.ThrowsAsync<InvalidOperationException>(() => api.Connect(server, new Login { User = "demo", Password = "yanlış" }, CancellationToken.None));
+                Assert.Equal("Yayın kullanıcı adı veya şifresi hatalı.", wrong.Message);
+                var expired = await Assert.ThrowsAsync<InvalidOperationException>(() => api.Connect(server, new Login { User = "eski", Password = "eski" }, CancellationToken.None));
+                Assert.Contains("aktif değil", expired.Message);
                 Assert.Throws<InvalidOperationException>(() => api.Stream(new Media { Id = "101", Kind = "live" }, "ts"));
             }
         }
 
         [Fact]
-        public void UnknownDeviceHasNoServers()
+        public async Task UnknownDeviceHasNoServers()
         {
             using (var api = new Api(standIn.PanelUrl))
-                Assert.Empty(api.Servers("02:00:00:00:00:99", CancellationToken.None).Result);
+                Assert.Empty(await api.Servers("02:00:00:00:00:99", CancellationToken.None));
         }
 
         [Fact]
-        public void StreamAddressesFollowKindAndFormat()
+        public async Task StreamAddressesFollowKindAndFormat()
         {
             using (var api = new Api(standIn.PanelUrl))
             {
-                var server = api.Servers("02:11:22:33:44:55", CancellationToken.None).Result.Single();
-                api.Connect(server, new Login { User = "demo", Password = "test&+/ş" }, CancellationToken.None).Wait();
-                var film = api.Load("vod", CancellationToken.None, null).Result.Items[1];
+                var server = (await api.Servers("02:11:22:33:44:55", CancellationToken.None)).Single();
+                await api.Connect(server, new Login { User = "demo", Password = "test&+/ş" }, CancellationToken.None);
+                var film = (await api.Load("vod", CancellationToken.None, null)).Items[1];
                 string root = standIn.Origin + "/";
                 string credentials = "demo/test%26%2B%2F%C5%9F/";
                 Assert.Equal(root + "live/" + credentials + "101.ts", api.Stream(new Media { Id = "101", Kind = "live" }, "ts"));
                 Assert.Equal(root + "live/" + credentials + "101.m3u8", api.Stream(new Media { Id = "101", Kind = "live" }, "m3u8"));
                 Assert.Equal(root + "movie/" + credentials + "202.mkv", api.Stream(film, "ts"));
-                var episode = api.Series(new Media { Id = "301", Kind = "series" }, CancellationToken.None).Result.Seasons[2][0];
+                var episode = (await api.Series(new Media { Id = "301", Kind = "series" }, CancellationToken.None)).Seasons[2][0];
                 Assert.Equal(root + "series/" + credentials + "3021.mkv", api.Stream(new Media { Id = episode.Id, Kind = "series", Extension = episode.Extension }, "ts"));
             }
         }
