@@ -1,6 +1,7 @@
 // Stand-in, for tests and tries on this machine only: it replaces the outside servers GALTENO talks to,
-// the panel (POST /api/Getappuser.php) and the Xtream-style IPTV provider (GET /player_api.php).
-// It answers from standin-data.json; it is not the real panel or provider.
+// the panel (POST /api/Getappuser.php), the Xtream-style IPTV provider (GET /player_api.php), the pairing
+// service (POST /eagle-api/pairing.php and its page /pair) and the weather services (ipwho.is location: GET / or
+// /<ip>; open-meteo forecast: GET /v1/forecast). It answers from standin-data.json; it is none of the real services.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,6 +25,10 @@ namespace GalteNoStandIn
         readonly JavaScriptSerializer json = new JavaScriptSerializer();
         readonly Random random = new Random();
         readonly object sync = new object();
+        readonly Dictionary<string, Device> paired = new Dictionary<string, Device>();
+        readonly Dictionary<string, Pin> pins = new Dictionary<string, Pin>();
+        sealed class Device { public string Secret, Mac; public int Revision; }
+        sealed class Pin { public string Device; public DateTime Expires; }
 
         public static int Main(string[] args)
         {
@@ -71,6 +76,12 @@ namespace GalteNoStandIn
                 {
                     if (path == "/api/Getappuser.php" && request.HttpMethod == "POST") Send(context, 200, Panel(body));
                     else if (path == "/player_api.php") Send(context, 200, Provider(args));
+                    else if (path == "/eagle-api/pairing.php" && request.HttpMethod == "POST") Send(context, 200, Pairing(json.DeserializeObject(body)));
+                    else if (path == "/pair" && request.HttpMethod == "POST") Save(context, HttpUtility.ParseQueryString(body, Encoding.UTF8));
+                    else if (path == "/pair") Send(context, 200, Page(args["pin"], ""), "text/html");
+                    else if (path == "/v1/forecast") Send(context, 200, Forecast(args));
+                    else if (path == "/") Send(context, 200, Location(request.RemoteEndPoint.Address.ToString()));
+                    else if (IPAddress.TryParse(path.Trim('/'), out IPAddress address)) Send(context, 200, Location(address.ToString()));
                     else Send(context, 404, new { error = "not found" });
                 }
             }
@@ -182,6 +193,73 @@ namespace GalteNoStandIn
         object Pick(string list, params string[] fields)
         {
             return Rows(data[list]).Select(row => fields.Where(row.ContainsKey).ToDictionary(f => f, f => row[f])).ToList();
+        }
+
+        object Pairing(object call)
+        {
+            string id = Text(call, "deviceId"), secret = Text(call, "deviceSecret"), action = Text(call, "action");
+            Device device;
+            if (!paired.TryGetValue(id, out device) && action == "begin" && id.Length > 0 && secret.Length > 0)
+                paired[id] = device = new Device { Secret = secret };
+            if (device == null || device.Secret != secret) return new { ok = false, error = "Cihaz doğrulanamadı." };
+            if (action == "status") return new { ok = true, ready = device.Revision > 0, revision = device.Revision };
+            if (action != "begin") return new { ok = false, error = "Bilinmeyen işlem." };
+            device.Mac = Text(call, "mac");
+            string pin;
+            do pin = random.Next(1000000).ToString("D6", CultureInfo.InvariantCulture); while (pins.ContainsKey(pin));
+            pins[pin] = new Pin { Device = id, Expires = DateTime.UtcNow.AddMinutes(10) };
+            return new { ok = true, pair_pin = pin, pair_url = BaseAddress + "pair?pin=" + pin, revision = device.Revision };
+        }
+
+        string Page(string pin, string message)
+        {
+            var html = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>GALTENO kurulum</title></head><body><h1>GALTENO kurulum</h1>");
+            if (message.Length > 0) html.Append("<p><b>" + HttpUtility.HtmlEncode(message) + "</b></p>");
+            html.Append("<form method=\"post\" action=\"/pair\"><p>PIN <input name=\"pin\" value=\"" + HttpUtility.HtmlAttributeEncode(pin ?? "") + "\"></p><p>Sunucu <select name=\"server\">");
+            foreach (var server in Rows(data["servers"]))
+                html.Append("<option value=\"" + HttpUtility.HtmlAttributeEncode(Text(server, "id")) + "\">" + HttpUtility.HtmlEncode(Text(server, "name")) + "</option>");
+            html.Append("</select></p><p>Kullanıcı adı <input name=\"username\"></p><p>Şifre <input type=\"password\" name=\"password\"></p><p><button>Kaydet</button></p></form></body></html>");
+            return html.ToString();
+        }
+
+        void Save(HttpListenerContext context, System.Collections.Specialized.NameValueCollection form)
+        {
+            string pin = form["pin"] ?? "", server = form["server"] ?? "", username = form["username"] ?? "", password = form["password"] ?? "";
+            Pin entry;
+            string refusal = pin.Length == 0 || server.Length == 0 || username.Length == 0 || password.Length == 0 ? "Tüm alanları doldurun."
+                : !pins.TryGetValue(pin, out entry) || entry.Expires < DateTime.UtcNow ? "PIN geçersiz veya süresi dolmuş."
+                : !Rows(data["servers"]).Any(x => Text(x, "id") == server) ? "Sunucu bulunamadı." : "";
+            if (refusal.Length > 0) { Send(context, 400, Page(pin, refusal), "text/html"); return; }
+            Device device = paired[pins[pin].Device];
+            pins.Remove(pin);
+            object list;
+            var owned = Devices.TryGetValue(device.Mac, out list) ? Rows(list).Where(x => Text(x, "server") != server).Cast<object>().ToList() : new List<object>();
+            owned.Add(new Dictionary<string, object> { { "server", server }, { "username", username }, { "password", password } });
+            Devices[device.Mac] = owned;
+            device.Revision++;
+            Send(context, 200, Page("", "Kaydedildi. GALTENO sunucu listesini yeniden yükleyecek."), "text/html");
+        }
+
+        object Location(string ip)
+        {
+            var place = Rows(data["places"]).FirstOrDefault(x => Text(x, "ip") == ip);
+            if (place == null) return new { success = false, message = "Konum bulunamadı", ip };
+            return new { success = true, ip, city = Text(place, "city"), latitude = place["latitude"], longitude = place["longitude"] };
+        }
+
+        object Forecast(System.Collections.Specialized.NameValueCollection args)
+        {
+            double latitude, longitude;
+            if (!double.TryParse(args["latitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out latitude) || !double.TryParse(args["longitude"], NumberStyles.Float, CultureInfo.InvariantCulture, out longitude))
+                throw new InvalidDataException("latitude and longitude must be numbers");
+            Func<Dictionary<string, object>, double> distance = x =>
+                Math.Pow(Convert.ToDouble(x["latitude"], CultureInfo.InvariantCulture) - latitude, 2) + Math.Pow(Convert.ToDouble(x["longitude"], CultureInfo.InvariantCulture) - longitude, 2);
+            var place = Rows(data["places"]).OrderBy(distance).First();
+            return new
+            {
+                latitude = place["latitude"], longitude = place["longitude"],
+                current = new { time = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm", CultureInfo.InvariantCulture), temperature_2m = place["temperature_2m"], weather_code = place["weather_code"] }
+            };
         }
     }
 }

@@ -7,18 +7,20 @@ using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 namespace GalteNo {
  public static class WeatherService {
+  public static string LocationUrl="https://ipwho.is/?lang=tr";
+  public static string ForecastUrl="https://api.open-meteo.com/v1/forecast";
   public static async Task<string> Read(CancellationToken token) {
    ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
    using(var client=new HttpClient()){client.Timeout=TimeSpan.FromSeconds(12);
     client.DefaultRequestHeaders.UserAgent.ParseAdd("GalteNo/1.0.4");
     var serializer=Json.New();
-    var location=Json.Obj(serializer.DeserializeObject(await Fetch(client,"https://ipwho.is/?lang=tr",token)));
+    var location=Json.Obj(serializer.DeserializeObject(await Fetch(client,LocationUrl,token)));
     if(!object.Equals(Json.Get(location,"success"),true))throw new InvalidOperationException("Konum alınamadı");
     string city=Json.Str(location,"city","");if(string.IsNullOrWhiteSpace(city))throw new InvalidOperationException("Şehir alınamadı");
     double lat=Convert.ToDouble(Json.Get(location,"latitude"),CultureInfo.InvariantCulture);
     double lon=Convert.ToDouble(Json.Get(location,"longitude"),CultureInfo.InvariantCulture);
     if(double.IsNaN(lat)||double.IsNaN(lon)||Math.Abs(lat)>90||Math.Abs(lon)>180)throw new InvalidOperationException("Konum geçersiz");
-    string url="https://api.open-meteo.com/v1/forecast?latitude="+lat.ToString(CultureInfo.InvariantCulture)+"&longitude="+lon.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m,weather_code&timezone=auto";
+    string url=ForecastUrl+"?latitude="+lat.ToString(CultureInfo.InvariantCulture)+"&longitude="+lon.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m,weather_code&timezone=auto";
     var serializer2=Json.New();var weather=Json.Obj(serializer2.DeserializeObject(await Fetch(client,url,token)));
     var cur=Json.Get(weather,"current");
     if(Json.Get(cur,"temperature_2m")==null||Json.Get(cur,"weather_code")==null)throw new InvalidOperationException("Hava verisi yok");

@@ -59,6 +59,13 @@ namespace GalteNo
                 using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Main.xaml")) w = (Window)XamlReader.Load(stream);
                 string panelOverride = null;
                 if (args.Length > 1 && args[0] == "--test-panel" && new Uri(args[1]).IsLoopback) panelOverride = args[1];
+                if (panelOverride != null)
+                {
+                    string origin = new Uri(panelOverride).GetLeftPart(UriPartial.Authority);
+                    PairIdentity.Endpoint = origin + "/eagle-api/pairing.php";
+                    WeatherService.LocationUrl = origin + "/?lang=tr";
+                    WeatherService.ForecastUrl = origin + "/v1/forecast";
+                }
                 var controller = new MainController(w, panelOverride); app.Run(w); GC.KeepAlive(controller); return 0;
             }
             catch (Exception e)

@@ -13,6 +13,7 @@ namespace GalteNo
     {
         public string Id;
         public string Secret;
+        public static string Endpoint = "https://pairing.example/eagle-api/pairing.php";
         private static PairIdentity current;
         public static PairIdentity Current { get { if (current == null) current = Load(); return current; } }
         private static string Random(int count) { byte[] b = new byte[count]; using (RandomNumberGenerator r = RandomNumberGenerator.Create()) r.GetBytes(b); return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
@@ -33,7 +34,7 @@ namespace GalteNo
             using (HttpClient client = new HttpClient())
             {
                 client.Timeout = TimeSpan.FromSeconds(12);
-                using (HttpResponseMessage response = await client.PostAsync("https://pairing.example/eagle-api/pairing.php", new StringContent(json, Encoding.UTF8, "application/json"), ct))
+                using (HttpResponseMessage response = await client.PostAsync(Endpoint, new StringContent(json, Encoding.UTF8, "application/json"), ct))
                 {
                     JavaScriptSerializer serializer = Json.New();
                     object value = serializer.DeserializeObject(await response.Content.ReadAsStringAsync());
