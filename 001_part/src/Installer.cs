@@ -101,7 +101,8 @@ class Installer : Form {
             status.Text = "Kurulum tamamlandı.";
             busy = false;
             var app = new ProcessStartInfo(Path.Combine(target, "GalteNo.exe")) { UseShellExecute = true, WorkingDirectory = target };
-            Process.Start(app);
+            try { Process.Start(app); }
+            catch { MessageBox.Show(this, "Program kuruldu. GALTENO başlatılamadı. Programı şu dosyadan açabilirsiniz:\n" + app.FileName, "GALTENO"); }
             Close();
         } catch (Exception) {
             status.Text = "Kurulamadı. Açık GALTENO penceresini kapatıp yazılabilir bir klasör seçin.";
@@ -218,11 +219,12 @@ class Uninstaller {
     }
 
     public static bool Running(string folder) {
+        bool running = false;
         foreach (Process p in Process.GetProcessesByName("GalteNo"))
             using (p) {
-                try { if (String.Equals(p.MainModule.FileName, Path.Combine(folder, "GalteNo.exe"), StringComparison.OrdinalIgnoreCase)) return true; }
-                catch { return true; }
+                try { if (String.Equals(p.MainModule.FileName, Path.Combine(folder, "GalteNo.exe"), StringComparison.OrdinalIgnoreCase)) running = true; }
+                catch { running = true; }
             }
-        return false;
+        return running;
     }
 }
