@@ -17,7 +17,7 @@ namespace GalteNo
 {
     public static class Ui
     {
-        public static readonly Brush Cyan = new SolidColorBrush(Color.FromRgb(237, 187, 147));
+        public static readonly Brush Cyan = new SolidColorBrush(Color.FromRgb(77, 208, 225));
         public static readonly Brush Gold = new SolidColorBrush(Color.FromRgb(237, 187, 147));
         public static string Asset(string name) { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Assets", name); }
         public static BitmapImage Bitmap(string path, int width = 0)
@@ -31,7 +31,7 @@ namespace GalteNo
         public static Border Card(UIElement child) { return new Border { Background = new SolidColorBrush(Color.FromArgb(240, 8, 25, 44)), BorderBrush = Cyan, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(16), Padding = new Thickness(26), Child = child }; }
         public static void Error(Window owner, string message)
         {
-            MessageBox.Show(owner, message, "GALTENO", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            MessageBox.Show(owner, message, "GALTENO", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         public static string ErrorMessage(Exception e)
         {

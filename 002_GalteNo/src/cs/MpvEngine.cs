@@ -65,6 +65,7 @@ namespace GalteNo
                         if ((DateTime.UtcNow - sampled).TotalMilliseconds >= 250)
                         {
                             sampled = DateTime.UtcNow; int state = engine.State;
+                            if (opening != null) { audio = new List<Track>(); subs = new List<Track>(); }
                             if (state == 3 && opening != null) { Log("Playback started in " + opening.ElapsedMilliseconds + " ms"); opening = null; }
                             if ((state == 3 || state == 4) && ++sampleCount % 4 == 0)
                             {

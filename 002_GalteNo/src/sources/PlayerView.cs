@@ -148,7 +148,7 @@ namespace GalteNo {
         owner.WindowState = WindowState.Normal;
         owner.WindowStyle = WindowStyle.None; owner.ResizeMode = ResizeMode.NoResize; owner.WindowState = WindowState.Maximized;
       } else {
-        full = false; owner.WindowState = WindowState.Normal; owner.WindowStyle = WindowStyle.SingleBorderWindow; owner.ResizeMode = savedResize; owner.WindowState = WindowState.Normal;
+        full = false; owner.WindowState = WindowState.Normal; owner.WindowStyle = savedStyle; owner.ResizeMode = savedResize; owner.WindowState = WindowState.Normal;
       }
       resize(full);
     }
