@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Threading;
-using System.Web.Script.Serialization;
 
 namespace GalteNo
 {
@@ -36,8 +35,7 @@ namespace GalteNo
                 client.Timeout = TimeSpan.FromSeconds(12);
                 using (HttpResponseMessage response = await client.PostAsync(Endpoint, new StringContent(json, Encoding.UTF8, "application/json"), ct))
                 {
-                    JavaScriptSerializer serializer = Json.New();
-                    object value = serializer.DeserializeObject(await response.Content.ReadAsStringAsync());
+                    object value = Json.New().DeserializeObject(await response.Content.ReadAsStringAsync());
                     if (!response.IsSuccessStatusCode || Json.Str(value, "ok", "").ToLowerInvariant() != "true") throw new InvalidOperationException(Json.Str(value, "error", "Kurulum servisine ulaşılamadı."));
                     return value;
                 }

@@ -30,7 +30,7 @@ namespace GalteNo {
  first.Value.Logins["server"]=new Login{User="unicode-user-ş",Password="p&ss/+ş"};
  first.Value.Favorites.Add("provider|series:42");first.Save();
  var bytes=ProtectedData.Unprotect(File.ReadAllBytes(first.FilePath),null,DataProtectionScope.CurrentUser);
- var decodedProfile=(Profile)Json.New().Deserialize(Encoding.UTF8.GetString(bytes),typeof(Profile));
+ var decodedProfile=Json.New().Deserialize<Profile>(Encoding.UTF8.GetString(bytes));
  Check(decodedProfile.Mac==mac,"Profile JSON serialization",lines);
  var second=new Store(folder);
  Check(second.Value.Mac==mac && second.Value.Logins["server"].Password=="p&ss/+ş" && second.Value.Favorites.Contains("provider|series:42"),"Encrypted profile round trip",lines);

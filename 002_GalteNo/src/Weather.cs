@@ -21,7 +21,7 @@ namespace GalteNo {
     double lon=Convert.ToDouble(Json.Get(location,"longitude"),CultureInfo.InvariantCulture);
     if(double.IsNaN(lat)||double.IsNaN(lon)||Math.Abs(lat)>90||Math.Abs(lon)>180)throw new InvalidOperationException("Konum geçersiz");
     string url=ForecastUrl+"?latitude="+lat.ToString(CultureInfo.InvariantCulture)+"&longitude="+lon.ToString(CultureInfo.InvariantCulture)+"&current=temperature_2m,weather_code&timezone=auto";
-    var serializer2=Json.New();var weather=Json.Obj(serializer2.DeserializeObject(await Fetch(client,url,token)));
+    var weather=Json.Obj(serializer.DeserializeObject(await Fetch(client,url,token)));
     var cur=Json.Get(weather,"current");
     if(Json.Get(cur,"temperature_2m")==null||Json.Get(cur,"weather_code")==null)throw new InvalidOperationException("Hava verisi yok");
     double temp=Convert.ToDouble(Json.Get(cur,"temperature_2m"),CultureInfo.InvariantCulture);
