@@ -78,11 +78,11 @@ namespace GalteNo {
       screen = new WinForms.Panel { BackColor = System.Drawing.Color.Black, Dock = WinForms.DockStyle.Fill, TabStop = true };
       videoHost.Child = screen; root.Children.Add(videoHost);
       screen.DoubleClick += (s,e) => Fullscreen();
-      screen.KeyDown += (s,e) => { Activity(); int key = (int)e.KeyCode; if (key==32 || key==27 || key==70 || key==37 || key==39) { Handle(key); e.Handled=true; e.SuppressKeyPress=true; } };
+      screen.KeyDown += (s,e) => { Activity(); var key = e.KeyCode; if (key==WinForms.Keys.Space || key==WinForms.Keys.Escape || key==WinForms.Keys.F || key==WinForms.Keys.Left || key==WinForms.Keys.Right) { Handle(key); e.Handled=true; e.SuppressKeyPress=true; } };
       keys = (s,e) => {
         Activity();
         if (e.OriginalSource is ComboBox || e.OriginalSource is Slider || e.OriginalSource is TextBox) return;
-        int key = KeyInterop.VirtualKeyFromKey(e.Key); if (key==32 || key==27 || key==70 || key==37 || key==39) { Handle(key); e.Handled=true; }
+        var key = (WinForms.Keys)KeyInterop.VirtualKeyFromKey(e.Key); if (key==WinForms.Keys.Space || key==WinForms.Keys.Escape || key==WinForms.Keys.F || key==WinForms.Keys.Left || key==WinForms.Keys.Right) { Handle(key); e.Handled=true; }
       };
       timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) }; timer.Tick += (s,e) => Tick();
       Loaded += (s,e) => {
@@ -182,14 +182,14 @@ namespace GalteNo {
         });
       } else videoHost.Dispose();
     }
-    private void Handle(int key) {
+    private void Handle(WinForms.Keys key) {
       if (disposed) return;
-      if (key == 27) { if (full) Fullscreen(); else if (owner.WindowState == WindowState.Maximized) owner.WindowState = WindowState.Normal; else goBack(); return; }
-      if (key == 70) { Fullscreen(); return; }
+      if (key == WinForms.Keys.Escape) { if (full) Fullscreen(); else if (owner.WindowState == WindowState.Maximized) owner.WindowState = WindowState.Normal; else goBack(); return; }
+      if (key == WinForms.Keys.F) { Fullscreen(); return; }
       if (engine != null) {
-        if (key == 32) engine.Pause();
-        if (key == 37) engine.Seek(engine.Time - 10000);
-        if (key == 39) engine.Seek(engine.Time + 10000);
+        if (key == WinForms.Keys.Space) engine.Pause();
+        if (key == WinForms.Keys.Left) engine.Seek(engine.Time - 10000);
+        if (key == WinForms.Keys.Right) engine.Seek(engine.Time + 10000);
       }
     }
   }
