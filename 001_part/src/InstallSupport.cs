@@ -5,7 +5,7 @@ using System.Linq;
 using Microsoft.Win32;
 
 public static class InstallSupport {
-    const string Marker = "installed-files.txt";
+    public const string Marker = "installed-files.txt";
     const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GalteNo";
     static readonly char[] Separators = { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar };
 

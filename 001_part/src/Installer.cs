@@ -149,7 +149,7 @@ class Installer : Form {
         var root = selected + Path.DirectorySeparatorChar;
         Directory.CreateDirectory(root);
         var installed = new List<string>();
-        string marker = Path.Combine(root, "installed-files.txt");
+        string marker = Path.Combine(root, InstallSupport.Marker);
         if (File.Exists(marker)) installed.AddRange(InstallSupport.OwnedFiles(root));
         using (var legacy = Assembly.GetExecutingAssembly().GetManifestResourceStream("GalteNo.legacy")) {
             if (legacy != null) using (var reader = new StreamReader(legacy)) {
